@@ -12,6 +12,7 @@ namespace com.dorsator.sync {
 	using System.Security.Cryptography;
 	using System.Web;
 
+	using com.dorsator.apiclient;
 	using Newtonsoft.Json;
 	using Newtonsoft.Json.Linq;
 	using Microsoft.Win32;

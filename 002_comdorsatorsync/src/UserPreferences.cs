@@ -378,9 +378,12 @@ namespace com.dorsator.sync
             if (null == retval)
             {
                 retval = default_value;
-                // The default is written through a separate handle and then re-read on cu, so the
-                // caller gets what the registry now holds.
+                // The default is written through a separate handle and then re-read on a fresh
+                // handle (an open one may not see that write), so the caller gets what the
+                // registry now holds.
                 SetUserPrefString(key, default_value);
+                cu.Close();
+                cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
                 retval = (string)cu.GetValue(key);
             }
 
@@ -423,6 +426,8 @@ namespace com.dorsator.sync
             } catch (NullReferenceException)
             {
                 SetUserPrefDWORD(key, default_value);
+                cu.Close();
+                cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
                 retval = (int)cu.GetValue(key);
             }
             cu.Close();
