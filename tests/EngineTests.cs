@@ -189,7 +189,7 @@ namespace com.dorsator.sync.tests
 
             engine.SetStatusUpdater((text) => { lock (texts) texts.Add(text); });
 
-            Assert.True(Helpers.WaitFor(() => { lock (texts) return texts.Contains("Syncing 1 folder(s)"); }));
+            Assert.True(Helpers.WaitFor(() => { lock (texts) return texts.Contains("Syncing 1 folder(s)"); }), String.Join("|", texts));
         }
 
         [Fact]

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using log4net.Appender;
 using Microsoft.Win32;
 using Xunit;
@@ -19,9 +21,29 @@ namespace com.dorsator.sync.tests
         public static readonly MemoryAppender Log = new MemoryAppender();
         public static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
 
+        private static readonly BlockingCollection<Action> ui_work = new BlockingCollection<Action>();
+
         static Helpers()
         {
             log4net.Config.BasicConfigurator.Configure(Log);
+            var ui_thread = new Thread(() => { foreach (Action work in ui_work.GetConsumingEnumerable()) work(); });
+            ui_thread.IsBackground = true;
+            ui_thread.SetApartmentState(ApartmentState.STA);
+            ui_thread.Start();
+        }
+
+        /// <summary>
+        /// Mono's WinForms marshals every post to the first thread that made a control, so each form of
+        /// the tests runs on one UI thread, in turn.
+        /// </summary>
+        public static Task OnUiThread(Action action)
+        {
+            var done = new TaskCompletionSource<bool>();
+            ui_work.Add(() => {
+                try { action(); done.SetResult(true); }
+                catch (Exception e) { done.SetException(e); }
+            });
+            return done.Task;
         }
 
         /// <summary>Forgets every preference, in the registry and in memory.</summary>
