@@ -52,6 +52,7 @@ namespace com.dorsator.apiclient
                 HttpWebResponse response = we.Response as HttpWebResponse;
                 if (response != null && response.StatusCode == HttpStatusCode.Unauthorized)
                 {
+                    response.Close();
                     log.Info(String.Format("Login refused for {0}", email));
                     return (null);
                 }
