@@ -30,9 +30,15 @@ namespace com.dorsator.sync.tests
         [DllImport("libc")] private static extern int open(string path, int flags, int mode);
         [DllImport("libc")] private static extern int close(int fd);
 
-        [Fact]
-        public void UpdaterInitsWithTheAppcastChecksOnDemandAndCleansUp()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("WinSparkle32")]
+        public void UpdaterInitsWithTheAppcastChecksOnDemandAndCleansUp(string shim)
         {
+            // With no shim named, this 64-bit process picks its own; the 32-bit shim is set by hand.
+            FieldInfo chosen = typeof(WinSparkle).GetField("_winsparkle_object", BindingFlags.Static | BindingFlags.NonPublic);
+            chosen.SetValue(null, (shim == null) ? null : Activator.CreateInstance(
+                typeof(WinSparkle).GetNestedType(shim, BindingFlags.NonPublic), "https://downloads.example/SyncW/sync_v2_win.xml"));
             // The native library writes to stderr: it is sent to a file for the calls.
             string file = Path.Combine(Helpers.TempFolder(), "stderr");
             int saved = dup(2);
@@ -49,6 +55,7 @@ namespace com.dorsator.sync.tests
                 dup2(saved, 2);
                 close(to_file);
                 close(saved);
+                chosen.SetValue(null, null);
             }
 
             Assert.Equal(new[] {

@@ -56,7 +56,9 @@ namespace com.dorsator.sync
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // The dialog closes on every outcome. Only an exception is reported here; a plain
-            // false result is left for the caller to read.
+            // false result is left for the caller to read. The error box reactivates the closing
+            // dialog, so Activated is unhooked first and the work is not run again.
+            this.Activated -= new System.EventHandler(this.VerifyCredentialsBox_Activated);
             this.Close();
             if (e.Error != null)
             {

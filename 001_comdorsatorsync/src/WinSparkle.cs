@@ -108,10 +108,15 @@ namespace com.dorsator.sync
             {
                 win_sparkle_cleanup();
             }
+
+            public override void UpdaterCheckWithUI()
+            {
+                win_sparkle_check_update_with_ui();
+            }
         }
 
         /// <summary>
-        /// Same shim as WinSparkle32, bound to WinSparkle64.dll for 64-bit systems.
+        /// Same shim as WinSparkle32, bound to WinSparkle64.dll for 64-bit processes.
         /// </summary>
         private class WinSparkle64 : WinSparklerizer
         {
@@ -178,12 +183,12 @@ namespace com.dorsator.sync
         }
 
         /// <summary>
-        /// Chooses the shim by operating-system bitness from CSCheck64Bit and binds it to
-        /// CHECK_URL.
+        /// Chooses the shim by the bitness of this process, the only one a native library loads
+        /// into, and binds it to CHECK_URL.
         /// </summary>
         static private void set_bittiness(String CHECK_URL)
         {
-            if (!CSCheck64Bit.Is64BitOperatingSystem())
+            if (!Environment.Is64BitProcess)
             {
                 _winsparkle_object = new WinSparkle32(CHECK_URL);
             }
