@@ -60,7 +60,6 @@ namespace com.dorsator.sync.tests
                 recipe.buckets[id_name_secret[i]] = new Dictionary<string, string> {
                     { "name", id_name_secret[i + 1] }, { "sync_secret", id_name_secret[i + 2] },
                     { "target_folder", base_folder + id_name_secret[i + 1] } };
-                Directory.CreateDirectory(Path.Combine(base_folder, id_name_secret[i + 1], ".sync"));
             }
             return recipe;
         }
@@ -94,6 +93,8 @@ namespace com.dorsator.sync.tests
             engine = new BTSyncIF(data_folder);
             SyncRecipeV1 recipe = Recipe("b1", "Docs", "S1", "b2", "Pics", "S2NEW", "b3", "Keep", "S3");
             EngineHolds("/elsewhere/X", "SX", base_folder + "Old", "SO", base_folder + "Pics", "S2OLD", base_folder + "Keep", "S3");
+            // Docs and Pics have no .sync yet; Keep's holds a list the user changed.
+            Directory.CreateDirectory(Path.Combine(base_folder, "Keep", ".sync"));
             File.WriteAllText(Path.Combine(base_folder, "Keep", ".sync", "IgnoreList"), "user-entry\n");
 
             engine.CreateOrEditJobsV1(null, new ArrayList(), recipe, base_folder);

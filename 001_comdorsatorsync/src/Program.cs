@@ -118,11 +118,6 @@ namespace com.dorsator.sync
                 sync_if.UpdateSettingsFromUserPreferences(false);
                 OhApi api = new OhApi(UserPreferences.pref_endpoint, UserPreferences.pref_email, UserPreferences.pref_password);
                 SyncRecipeV1 sync_recipe = api.GetSyncRecipe(UserPreferences.pref_dorsatorFolder);
-                foreach (var bucket in sync_recipe.buckets.Values)
-                {
-                    // The engine's lists are written into .sync before a folder is added.
-                    Directory.CreateDirectory(Path.Combine(bucket["target_folder"], sync_if.BookKeepingDirectory));
-                }
                 sync_if.CreateOrEditJobsV1(api, new ArrayList(), sync_recipe, UserPreferences.pref_dorsatorFolder);
                 sync_if.Sync(api, sync_recipe, new FSWatchlist());
             }

@@ -188,12 +188,14 @@ namespace com.dorsator.sync {
 			}
 			if (is_debug_on != this.btsync_logging) {
 				this.btsync_logging = is_debug_on;
+				// DebugOff restarts the engine in every case and DebugOn only when debug.txt is
+				// absent, so the restart for a GUI change is still needed only in the other case.
+				restart_required = restart_required && is_debug_on && isDebugOn();
 				if (is_debug_on) {
 					DebugOn();
 				} else {
 					DebugOff();
 				}
-				restart_required = false;
 			}
 			if (restart_required && !suppress_restart) {
 				RestartBitTorrentSync();
@@ -670,8 +672,9 @@ namespace com.dorsator.sync {
 			parameters.Add("force", "1"); // 1 means force deleting local state if it was incompatible
 			parameters.Add("selectivesync", "1");
 
-			// The lists are written before add_folder. The folder's .sync directory must already
-			// exist, or File.WriteAllText throws.
+			// The lists are written before add_folder, into the folder's .sync directory, which
+			// a folder new to the engine does not have yet.
+			Directory.CreateDirectory(Path.Combine(path, this.BookKeepingDirectory));
 			EnsureCorrectStreamsFile(path);
 			EnsureCorrectIgnoreListFile(path);
 
