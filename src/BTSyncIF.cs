@@ -274,11 +274,11 @@ namespace com.dorsator.sync {
 		private string normalized_path(string path) {
 			Regex uncMatch = new Regex(@"^\\\\\?\\(?i)(unc)(?-i)\\");
 			Regex localMatch = new Regex(@"^\\\\\?\\(?i)[A-Z]\:(?-i)");
-			Regex removeSlidingUncMatch = new Regex(@"^\\\\\?\\");
+			Regex longPathPrefixMatch = new Regex(@"^\\\\\?\\");
 			if (uncMatch.Match(path).Success) {
 				return @"\\" + uncMatch.Replace(path, "").ToLower();
 			} else if (localMatch.Match(path).Success) {
-				return removeSlidingUncMatch.Replace(path, "").ToLower();
+				return longPathPrefixMatch.Replace(path, "").ToLower();
 			} else {
 				return path.ToLower();
 			}
@@ -696,7 +696,7 @@ namespace com.dorsator.sync {
 			var parameters = new Dictionary<string, string>();
 			var result = (JArray) BitTorrentSyncCall("get_folders", parameters);
 
-			var meteor_result = (JArray)((JObject)apiv2.CallAPIV2("GET", "folders", parameters)).GetValue("data")["folders"];
+			var v2_folder_list = (JArray)((JObject)apiv2.CallAPIV2("GET", "folders", parameters)).GetValue("data")["folders"];
 			return result;
 		}
 

@@ -190,7 +190,7 @@ namespace com.dorsator.sync
         /// <returns></returns>
         static public bool Load()
         {
-            byte[] value1;
+            byte[] encrypted_value;
             string plain_value;
 
             RegistryKey cu = null;
@@ -209,13 +209,13 @@ namespace com.dorsator.sync
                 // discards existing user settings on the next start.
                 if (reg_verno >= pref_Version)
                 {
-                    value1 = (byte[])cu.GetValue("Email");
+                    encrypted_value = (byte[])cu.GetValue("Email");
                     // The decrypted email goes through the pref_email setter, so a null
                     // plain_value would throw there and take the catch path.
-                    DorsatorUtil.DecryptString(out plain_value, value1);
+                    DorsatorUtil.DecryptString(out plain_value, encrypted_value);
                     pref_email = plain_value;
 
-                    value1 = (byte[])cu.GetValue("Password");
+                    encrypted_value = (byte[])cu.GetValue("Password");
                     pref_password = String.Empty;
 
                     pref_endpoint = (string)cu.GetValue("Endpoint");

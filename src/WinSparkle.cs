@@ -168,7 +168,7 @@ namespace com.dorsator.sync
 
         #endregion
 
-        #region winsparkle-ruby-class
+        #region winsparkle-entry-points
 
         /// <summary>
         /// Picks the shim only once; later calls reuse it. URL_TO_CHECK is therefore read only on
@@ -178,7 +178,7 @@ namespace com.dorsator.sync
         {
             if (_winsparkle_object == null)
             {
-                set_bittiness(URL_TO_CHECK);
+                set_bitness(URL_TO_CHECK);
             }
         }
 
@@ -186,7 +186,7 @@ namespace com.dorsator.sync
         /// Chooses the shim by the bitness of this process, the only one a native library loads
         /// into, and binds it to CHECK_URL.
         /// </summary>
-        static private void set_bittiness(String CHECK_URL)
+        static private void set_bitness(String CHECK_URL)
         {
             if (!Environment.Is64BitProcess)
             {
