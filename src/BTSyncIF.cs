@@ -253,7 +253,7 @@ namespace com.dorsator.sync {
 
 		// form the API path to the local HTTP sync client if not using the default of 127.0.0.1:8888
 		private string alternate_btsync_listen_port() {
-			RegistryKey key = Registry.CurrentUser.OpenSubKey((string)BTSyncIF.BTSyncSettingRegKey, false);
+			RegistryKey key = Registry.CurrentUser.OpenSubKey(BTSyncSettingRegKey, false);
 			if (key != null) {
 				var port_setting = (string)key.GetValue("listen_port", this.local_ip_port);
 				key.Close();
@@ -434,8 +434,7 @@ namespace com.dorsator.sync {
 			btsync_update_worker.StopUpdates();
 			if (IsBitTorrentSyncRunning()) {
 				try {
-					JObject result;
-					result = BTSyncGracefulShutdown();
+					JObject result = BTSyncGracefulShutdown();
 					// The method succeeds only when the response has an error field equal to 0. A
 					// missing field or an exception returns false.
 					if (result["error"] != null && (int)result["error"] == 0)
@@ -703,8 +702,7 @@ namespace com.dorsator.sync {
 		private JArray BTSyncGetFolderPeers(string secret) {
 			var parameters = new Dictionary<string, string>();
 			parameters.Add("secret", secret);
-			var result = (JArray) BitTorrentSyncCall("get_folder_peers", parameters);
-			return result;
+			return (JArray) BitTorrentSyncCall("get_folder_peers", parameters);
 		}
 
 		private JObject BTSyncRegisterUser(string username) {
@@ -737,8 +735,7 @@ namespace com.dorsator.sync {
 		private string fix_btsync_path(string input_path) {
 			// Backslashes inside the config's JSON strings would act as escapes. For example,
 			// C:\Data\btsync_data_dir becomes C:/Data/btsync_data_dir.
-			input_path = input_path.Replace(@"\", "/");
-			return input_path;
+			return input_path.Replace(@"\", "/");
 		}
 
 		// Checks that every entry of DorsatorInfo appears as a line of the file (.sync/StreamsList or

@@ -67,8 +67,7 @@ namespace com.dorsator.sync
             get { 
                 // SecureStringToBSTR throws on a null SecureString, so this getter is valid only
                 // after the setter has run once.
-                string str = Marshal.PtrToStringBSTR(Marshal.SecureStringToBSTR(pref_ssEmail));
-                return str;
+                return Marshal.PtrToStringBSTR(Marshal.SecureStringToBSTR(pref_ssEmail));
             }
             set { 
                 // A null value throws here. An empty value yields an empty SecureString rather
@@ -92,8 +91,7 @@ namespace com.dorsator.sync
         {
             get
             {
-                string str = Marshal.PtrToStringBSTR(Marshal.SecureStringToBSTR(pref_ssPassword));
-                return str;
+                return Marshal.PtrToStringBSTR(Marshal.SecureStringToBSTR(pref_ssPassword));
             }
             set {
                 if (0 == value.Length)
@@ -109,8 +107,7 @@ namespace com.dorsator.sync
         {
             get {
                 // The same null and empty rules as pref_email apply.
-                string str = Marshal.PtrToStringBSTR(Marshal.SecureStringToBSTR(pref_ssSecretAccessKey));
-                return str;
+                return Marshal.PtrToStringBSTR(Marshal.SecureStringToBSTR(pref_ssSecretAccessKey));
             }
             set {
                 if (value.Length == 0)
@@ -169,11 +166,9 @@ namespace com.dorsator.sync
         /// <returns></returns>
         static public bool DoPreferencesExists()
         {
-            RegistryKey cu = null;
-
             // The key is opened writable although only existence is checked. Without write access
             // this throws rather than returning false.
-            cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
+            RegistryKey cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
             if (null == cu)
             {
                 log.Debug("Preferences DO NOT Exist");
@@ -285,10 +280,9 @@ namespace com.dorsator.sync
             }
             // otherwise leave the App State unchanged
 
-            byte[] byte_value = new Byte[0];
+            byte[] byte_value;
 
-            RegistryKey cu = default(RegistryKey);
-            cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
+            RegistryKey cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
             if (null == cu)
             {
                 cu = Registry.CurrentUser.CreateSubKey(userPreferencesRegKey);
@@ -349,8 +343,7 @@ namespace com.dorsator.sync
         static public void SetUserPrefString(string key, string value)
         {
             // This Microsoft.Win32 registry value will store a string value associated with key
-            RegistryKey cu = default(RegistryKey);
-            cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
+            RegistryKey cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
             if (null == cu)
             {
                 // This can never happen - unless someone is mucking with the registry...
@@ -364,8 +357,7 @@ namespace com.dorsator.sync
         static public string GetUserPrefString(string key, string default_value)
         {
             // This Microsoft.Win32 registry value will get a string value associated with key
-            RegistryKey cu = default(RegistryKey);
-            cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
+            RegistryKey cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
             if (null == cu)
             {
                 // This can never happen - unless someone is mucking with the registry...
@@ -394,8 +386,7 @@ namespace com.dorsator.sync
         static public void SetUserPrefDWORD(string key, int value)
         {
             // This Microsoft.Win32 registry value will store a DWORD value associated with key
-            RegistryKey cu = default(RegistryKey);
-            cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
+            RegistryKey cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
             if (null == cu)
             {
                 // This can never happen - unless someone is mucking with the regsitry...
@@ -409,8 +400,7 @@ namespace com.dorsator.sync
         static public int GetUserPrefDWORD(string key, int default_value)
         {
             // This Microsoft.Win32 registry value will get a DWORD value associated with key
-            RegistryKey cu = default(RegistryKey);
-            cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
+            RegistryKey cu = Registry.CurrentUser.OpenSubKey(userPreferencesRegKey, true);
             if (null == cu)
             {
                 // This can never happen - unless someone is mucking with the registry...
